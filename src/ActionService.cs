@@ -123,7 +123,7 @@ Get-CimInstance Win32_Process -ErrorAction SilentlyContinue | Where-Object {{
     /// Returns an empty list when PowerShell can't start or fails, so callers just kill nothing.
     /// Output lines that are not positive integers are skipped.
     /// </summary>
-    private static IEnumerable<int> RunPowerShellPidList(string script)
+    internal static IEnumerable<int> RunPowerShellPidList(string script)
     {
         var pids = new List<int>();
         try
@@ -422,13 +422,15 @@ Get-CimInstance Win32_Process -ErrorAction SilentlyContinue | Where-Object {{
         Process.Start(new ProcessStartInfo("https://tailscale.com/download") { UseShellExecute = true });
     }
 
+    // Uses the fixed install location if present; otherwise relies on tailscale being on PATH.
+    internal static string TailscaleExe => File.Exists(@"C:\Program Files\Tailscale\tailscale.exe")
+            ? @"C:\Program Files\Tailscale\tailscale.exe"
+            : "tailscale";
+
     /// <summary>Run tailscale up.</summary>
     public static void InvokeTailscaleUp()
     {
-        // Uses the fixed install location if present; otherwise relies on tailscale being on PATH.
-        var exe = File.Exists(@"C:\Program Files\Tailscale\tailscale.exe")
-            ? @"C:\Program Files\Tailscale\tailscale.exe"
-            : "tailscale";
+        var exe = TailscaleExe;
 
         ManagerLog.Write("Running tailscale up...");
         try
