@@ -15,11 +15,11 @@ internal static class UiTheme
     public static readonly Color Accent = Color.FromArgb(96, 165, 250);
     public static readonly Color SectionLabel = Color.FromArgb(130, 140, 160);
     public static readonly Color Success = Color.FromArgb(74, 222, 128);
-    public static readonly Color Warning = Color.FromArgb(251, 191, 36);
+    private static readonly Color Warning = Color.FromArgb(251, 191, 36);
     public static readonly Color Error = Color.FromArgb(248, 113, 113);
 
-    public static readonly Font FontBase = new("Segoe UI", 9f);
-    public static readonly Font FontTitle = new("Segoe UI", 15f, FontStyle.Bold);
+    private static readonly Font FontBase = new("Segoe UI", 9f);
+    private static readonly Font FontTitle = new("Segoe UI", 15f, FontStyle.Bold);
     public static readonly Font FontStatus = new("Segoe UI", 11f, FontStyle.Bold);
     public static readonly Font FontMuted = new("Segoe UI", 8.25f);
     public static readonly Font FontMono = new("Consolas", 8.25f);

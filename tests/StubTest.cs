@@ -20,6 +20,7 @@ public abstract class StubTest : IDisposable
     {
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.CurrentDirectory = Stubs;
+        Directory.CreateDirectory(State);
     }
 
     protected StubTest() => StopServices();
