@@ -11,7 +11,7 @@ http.createServer((req, res) => {
   let body;
   if (path === '/json/version')
     body = { Browser: 'Cursor-stand-in/1.0', 'Protocol-Version': '1.3', webSocketDebuggerUrl: `ws://127.0.0.1:${port}/devtools/browser/${pageId}` };
-  else if (path === '/json/list' || path === '/json')
+  else if (path === '/json/list')
     body = [{
       id: pageId,
       type: 'page',
