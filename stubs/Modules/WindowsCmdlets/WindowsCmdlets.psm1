@@ -18,11 +18,15 @@ function Get-CimInstance {
             $stat = [IO.File]::ReadAllText("$dir/stat")
             $parentId = [int]$stat.Substring($stat.LastIndexOf(')') + 2).Split(' ')[1]
             if ($null -ne $parentFilter -and $parentId -ne $parentFilter) { continue }
+            $name = [IO.File]::ReadAllText("$dir/comm").Trim()
+            $commandLine = [IO.File]::ReadAllText("$dir/cmdline").Replace([char]0, ' ').Trim()
+            # Windows names a process after its image file, ".exe" included. PowerShell 7 runs as
+            # pwsh and its child `dotnet pwsh.dll`; both stand for Windows PowerShell.
             [pscustomobject]@{
                 ProcessId       = $processId
                 ParentProcessId = $parentId
-                Name            = [IO.File]::ReadAllText("$dir/comm").Trim()
-                CommandLine     = [IO.File]::ReadAllText("$dir/cmdline").Replace([char]0, ' ').Trim()
+                Name            = if ($name -eq 'pwsh' -or $commandLine -match '/pwsh\.dll\b') { 'powershell.exe' } else { "$name.exe" }
+                CommandLine     = $commandLine
             }
         }
         catch {
