@@ -92,9 +92,9 @@ Get-CimInstance Win32_Process -ErrorAction SilentlyContinue | Where-Object {{
     if ($cmd -match '(?i)cursordroid bridge') {{ return $false }}
     $inBridge = ($cmd -like ""*$bridgeDir*"") -or ($cmd -like '*desktop-bridge*') -or ($cmd -like '*curzordroid-bridge*')
     if (-not $inBridge) {{
-        return ($_.Name -in @('node','tsx')) -and ($cmd -like '*3847*')
+        return ($_.Name -in @('node.exe','tsx.exe')) -and ($cmd -like '*3847*')
     }}
-    return ($cmd -like '*npm run dev*') -or ($cmd -like '*tsx watch*') -or ($cmd -like '*tsx *') -or ($cmd -like '*dist/server/index*') -or ($cmd -like '*dist\\server\\index*')
+    return ($cmd -like '*npm run dev*') -or ($cmd -like '*tsx watch*') -or ($cmd -like '*tsx *') -or ($cmd -like '*dist/server/index*') -or ($cmd -like '*dist\server\index*')
 }} | ForEach-Object {{ $_.ProcessId }}
 ";
         foreach (var pid in RunPowerShellPidList(script))
@@ -109,7 +109,7 @@ Get-CimInstance Win32_Process -ErrorAction SilentlyContinue | Where-Object {{
 $bridgeDir = '{bridgeDir}'
 $logFile = '{logFile}'
 Get-CimInstance Win32_Process -ErrorAction SilentlyContinue | Where-Object {{
-    $_.Name -eq 'powershell' -and $_.CommandLine -and (
+    $_.Name -eq 'powershell.exe' -and $_.CommandLine -and (
         ($_.CommandLine -like ""*$bridgeDir*"" -and $_.CommandLine -like '*npm run dev*') -or
         ($_.CommandLine -like ""*$logFile*"")
     )

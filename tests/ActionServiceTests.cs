@@ -37,6 +37,17 @@ public class ActionServiceTests : StubTest
     }
 
     [Fact]
+    public void Kill_bridge_ends_powershell_shells_that_write_to_the_bridge_log()
+    {
+        var command = $"-NoProfile -Command \"Write-Output started *>> '{AppPaths.BridgeLogFile}'; Start-Sleep 600\"";
+        var shell = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("powershell.exe", command) { UseShellExecute = false })!;
+
+        ActionService.KillAllBridgeProcesses(false);
+
+        Assert.True(shell.WaitForExit(5000));
+    }
+
+    [Fact]
     public async Task Restart_bridge_brings_it_up_and_keeps_user_env_keys()
     {
         var envPath = Path.Combine(AppPaths.BridgeDir, ".env");
