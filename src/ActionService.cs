@@ -139,14 +139,14 @@ Get-CimInstance Win32_Process -ErrorAction SilentlyContinue | Where-Object {{
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            using var list = Process.Start(psi);
-            if (list is null)
+            using var proc = Process.Start(psi);
+            if (proc is null)
                 return pids;
 
             // Stdout is read to the end before WaitForExit so a full pipe buffer cannot block the
             // child while we wait on it.
-            var output = list.StandardOutput.ReadToEnd();
-            list.WaitForExit();
+            var output = proc.StandardOutput.ReadToEnd();
+            proc.WaitForExit();
 
             foreach (var line in output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -430,14 +430,12 @@ Get-CimInstance Win32_Process -ErrorAction SilentlyContinue | Where-Object {{
     /// <summary>Run tailscale up.</summary>
     public static void InvokeTailscaleUp()
     {
-        var exe = TailscaleExe;
-
         ManagerLog.Write("Running tailscale up...");
         try
         {
             using var tsProc = Process.Start(new ProcessStartInfo
             {
-                FileName = exe,
+                FileName = TailscaleExe,
                 Arguments = "up",
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

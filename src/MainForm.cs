@@ -1,5 +1,3 @@
-using CursordroidBridge;
-
 namespace CursordroidBridge;
 
 /// <summary>
