@@ -92,7 +92,7 @@ Get-CimInstance Win32_Process -ErrorAction SilentlyContinue | Where-Object {{
     if ($cmd -match '(?i)cursordroid bridge') {{ return $false }}
     $inBridge = ($cmd -like ""*$bridgeDir*"") -or ($cmd -like '*desktop-bridge*') -or ($cmd -like '*curzordroid-bridge*')
     if (-not $inBridge) {{
-        return ($_.Name -in @('node.exe','tsx.exe')) -and ($cmd -like '*3847*')
+        return ($_.Name -in @('node.exe','tsx.exe')) -and ($cmd -like '*{AppPaths.BridgePort}*')
     }}
     return ($cmd -like '*npm run dev*') -or ($cmd -like '*tsx watch*') -or ($cmd -like '*tsx *') -or ($cmd -like '*dist/server/index*') -or ($cmd -like '*dist\server\index*')
 }} | ForEach-Object {{ $_.ProcessId }}

@@ -194,7 +194,7 @@ internal sealed class MainForm : Form
         btnStopAll.Click += (_, _) => RunGuarded(() =>
         {
             if (MessageBox.Show(
-                "Stop bridge process on port 3847? Cursor will stay open.",
+                $"Stop bridge process on port {AppPaths.BridgePort}? Cursor will stay open.",
                 "Stop All",
                 MessageBoxButtons.YesNo,
                 MessageBoxIcon.Question) == DialogResult.Yes)
@@ -209,7 +209,7 @@ internal sealed class MainForm : Form
             {
                 if (MessageBox.Show(
                     "Kill Bridge will stop:\n" +
-                    "• The bridge server on port 3847\n" +
+                    $"• The bridge server on port {AppPaths.BridgePort}\n" +
                     "• Related node/tsx/npm processes for desktop-bridge\n" +
                     "• Manager-spawned PowerShell bridge windows\n\n" +
                     "Cursor will NOT be closed.\n\n" +
@@ -310,7 +310,7 @@ internal sealed class MainForm : Form
     {
         RunGuarded(() =>
         {
-            if (MessageBox.Show("Stop bridge process on port 3847? Cursor will stay open.", "Stop All", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+            if (MessageBox.Show($"Stop bridge process on port {AppPaths.BridgePort}? Cursor will stay open.", "Stop All", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 ActionService.StopAllServices();
         });
     }
@@ -320,7 +320,7 @@ internal sealed class MainForm : Form
         RunGuarded(() =>
         {
             if (MessageBox.Show(
-                    "Kill Bridge will stop:\n• The bridge server on port 3847\n• Related node/tsx/npm processes for desktop-bridge\n• Manager-spawned PowerShell bridge windows\n\nCursor will NOT be closed.\n\nContinue?",
+                    $"Kill Bridge will stop:\n• The bridge server on port {AppPaths.BridgePort}\n• Related node/tsx/npm processes for desktop-bridge\n• Manager-spawned PowerShell bridge windows\n\nCursor will NOT be closed.\n\nContinue?",
                     "Kill Bridge",
                     MessageBoxButtons.YesNo,
                     MessageBoxIcon.Warning) == DialogResult.Yes)
